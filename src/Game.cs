@@ -22,7 +22,7 @@ public static class SessionRecovery
     /// The pixels are copied into a new Bitmap so the image no longer depends on the stream. The
     /// caller's frame owns it, except when text recognition fails.
     /// </summary>
-    static async System.Threading.Tasks.Task<BattleFrame> Read(EmulatorInstance device, System.Threading.CancellationToken token) { Bitmap image; using (var stream = new MemoryStream(await EmulatorEngine.CaptureScreen(device, token))) using (var original = new Bitmap(stream)) image = new Bitmap(original); try { var text = await HomeAttackEngine.Ocr(image, token); return new BattleFrame { Image=image, Text=text, Screen=ScreenDetector.Classify(text.Text) }; } catch { image.Dispose(); throw; } }
+    internal static async System.Threading.Tasks.Task<BattleFrame> Read(EmulatorInstance device, System.Threading.CancellationToken token) { Bitmap image; using (var stream = new MemoryStream(await EmulatorEngine.CaptureScreen(device, token))) using (var original = new Bitmap(stream)) image = new Bitmap(original); try { var text = await HomeAttackEngine.Ocr(image, token); return new BattleFrame { Image=image, Text=text, Screen=ScreenDetector.Classify(text.Text) }; } catch { image.Dispose(); throw; } }
     public static async System.Threading.Tasks.Task ReloadAndResume(EmulatorInstance device, System.Threading.CancellationToken token, Action<string> report) {
         for (int attempt = 0; attempt < 3; attempt++) {
             report("Inactivity occurred, clicking reload in 10 seconds."); await System.Threading.Tasks.Task.Delay(10000, token);

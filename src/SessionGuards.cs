@@ -275,6 +275,11 @@ public static class ScreenDetector
 
     public static async System.Threading.Tasks.Task<GameScreen> Read(byte[] png, System.Threading.CancellationToken token)
     {
+        return Classify((await Recognize(png, token)).Text);
+    }
+
+    public static async System.Threading.Tasks.Task<Windows.Media.Ocr.OcrResult> Recognize(byte[] png, System.Threading.CancellationToken token)
+    {
         using (var stream = new Windows.Storage.Streams.InMemoryRandomAccessStream())
         {
             var writer = stream.AsStreamForWrite();
@@ -291,8 +296,7 @@ public static class ScreenDetector
                 // Returns null when English OCR is not installed on this Windows.
                 var engine = Windows.Media.Ocr.OcrEngine.TryCreateFromLanguage(new Windows.Globalization.Language("en-US"));
                 if (engine == null) throw new Exception("English Windows OCR support is required for game screen detection.");
-                var ocr = await engine.RecognizeAsync(bitmap).AsTask(token);
-                return Classify(ocr.Text);
+                return await engine.RecognizeAsync(bitmap).AsTask(token);
             }
         }
     }
