@@ -1,5 +1,7 @@
 using System;
 using System.Drawing;
+using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -13,8 +15,52 @@ public static partial class HomeAttackEngine
     internal static readonly byte[] UpgradeMorePixels = new byte[2800];
     internal static readonly byte[][] AddWallPixels = { new byte[2800] };
 
-    internal static bool WallUpgradeDue(HomeVillageProfile p, VillageResources scan) { throw new NotImplementedException("[home]"); }
-    internal static bool StorageFull(HomeVillageProfile p, VillageResources scan) { throw new NotImplementedException("[home]"); }
-    internal static Task<bool> BuilderListVisible(Bitmap image, CancellationToken token) { throw new NotImplementedException("[home]"); }
-    internal static Task<Point?> FindWallRow(Bitmap image, CancellationToken token) { throw new NotImplementedException("[home]"); }
+    /// <summary>
+    /// The builder list's rows, below its pill button at (800, 50).
+    /// </summary>
+    static readonly Rectangle BuilderRows = new Rectangle(600, 130, 440, 565);
+
+    /// <summary>
+    /// Walls are due when gold or elixir reaches 90% of its limit; a blocked or incomplete scan,
+    /// or an unset gold or elixir limit, is never due.
+    /// </summary>
+    internal static bool WallUpgradeDue(HomeVillageProfile p, VillageResources scan)
+    {
+        if (scan.BlockingDialog || scan.Gold == null || scan.Elixir == null || p.GoldStorage <= 0 || p.ElixirStorage <= 0) return false;
+        return scan.Gold.Value >= p.GoldStorage * .9 || scan.Elixir.Value >= p.ElixirStorage * .9;
+    }
+
+    /// <summary>
+    /// Full when every limit that is set is reached by its reading; no limit set, a missing reading
+    /// or a blocked scan is not full.
+    /// </summary>
+    internal static bool StorageFull(HomeVillageProfile p, VillageResources scan)
+    {
+        if (scan.BlockingDialog) return false;
+        var limits = new[] { Tuple.Create(p.GoldStorage, scan.Gold), Tuple.Create(p.ElixirStorage, scan.Elixir), Tuple.Create(p.DarkStorage, scan.DarkElixir) }.Where(l => l.Item1 > 0).ToList();
+        return limits.Count > 0 && limits.All(l => l.Item2 != null && l.Item2.Value >= l.Item1);
+    }
+
+    /// <summary>
+    /// The builder list is open when its headings show over the rows.
+    /// </summary>
+    internal static async Task<bool> BuilderListVisible(Bitmap image, CancellationToken token)
+    {
+        string text = Regex.Replace((await RegionText(image, BuilderRows, token)).ToLowerInvariant(), "[^a-z]", "");
+        return text.Contains("suggestedupgrades") || text.Contains("upgradesinprogress") || text.Contains("otherupgrades");
+    }
+
+    /// <summary>
+    /// The centre of the builder list row that names Walls, or null.
+    /// </summary>
+    internal static async Task<Point?> FindWallRow(Bitmap image, CancellationToken token)
+    {
+        using (var rows = image.Clone(BuilderRows, image.PixelFormat))
+            foreach (var word in (await Ocr(rows, token)).Lines.SelectMany(line => line.Words))
+            {
+                string name = Regex.Replace(word.Text.ToLowerInvariant(), "[^a-z]", "");
+                if (name == "wall" || name == "walls") return new Point(BuilderRows.X + BuilderRows.Width / 2, BuilderRows.Y + (int)(word.BoundingRect.Y + word.BoundingRect.Height / 2));
+            }
+        return null;
+    }
 }
