@@ -100,11 +100,14 @@ public sealed class AttackContext
 }
 
 /// <summary>
-/// A hero in the troop bar; Kind is its index in HomeAttackEngine.Names.
+/// A hero in the troop bar; Kind is its index in HomeAttackEngine.Names. AbilityAt is the time on
+/// the attack's Clock (ms) when its ability is due: set when the hero is deployed, cleared once used.
 /// </summary>
 public sealed class HeroTimer
 {
     public int Kind { get; set; }
+    public Rectangle Slot { get; set; }
+    public long? AbilityAt { get; set; }
 }
 
 /// <summary>
