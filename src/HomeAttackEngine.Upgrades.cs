@@ -8,21 +8,23 @@ using System.Threading.Tasks;
 public static partial class HomeAttackEngine
 {
     /// <summary>
-    /// The resource of a cost by its icon's colour in the cost box: 1 gold (yellow), 2 elixir
-    /// (pink), 4 dark elixir (near black); 0 when no colour has fifteen pixels.
+    /// The resource bit of a cost by its icon's colour in the cost box, with BuildingNavigator's
+    /// colour rules: 1 gold (yellow), 2 elixir (pink), 4 dark elixir (dark violet); 0 when no colour
+    /// has ten pixels.
     /// </summary>
     static int CostResource(Bitmap image, Rectangle bounds)
     {
-        int gold = 0, elixir = 0, dark = 0;
+        var counts = new int[3];
         for (int y = bounds.Top; y < bounds.Bottom; y++)
         for (int x = bounds.Left; x < bounds.Right; x++)
         {
             var c = image.GetPixel(x, y);
-            if (c.R > 180 && c.G > 140 && c.B < 100) gold++;
-            else if (c.R > 150 && c.B > 150 && c.G < 110) elixir++;
-            else if (Math.Max(c.R, Math.Max(c.G, c.B)) < 70) dark++;
+            if (c.R > 180 && c.G > 140 && c.B < 90) counts[0]++;
+            if (c.R > 150 && c.B > 120 && c.G < c.R * 0.7) counts[1]++;
+            if (c.B > c.G + 20 && c.R > c.G && c.R + c.G + c.B < 330) counts[2]++;
         }
-        return gold >= 15 ? 1 : elixir >= 15 ? 2 : dark >= 15 ? 4 : 0;
+        int best = Array.IndexOf(counts, counts.Max());
+        return counts[best] >= 10 ? 1 << best : 0;
     }
 
     /// <summary>
