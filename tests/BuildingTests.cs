@@ -107,11 +107,29 @@ public class BuildingTests
     }
 
     [Fact]
+    public void ColoursTellAGreyedCollectARedCostAndItsResource()
+    {
+        Func<Bitmap, string, BuildingNavigator.Location> inspect = (image, mode) => BuildingNavigator.Inspect(image, mode, CancellationToken.None).GetAwaiter().GetResult();
+        using (var grey = Device.Picture(g => Fill(g, Color.Gray, 700, 540, 200, 45), 1600, 900, "Treasury", 700, 130, "Collect", 735, 588))
+        {
+            var treasury = inspect(grey, "@cc-controls");
+            Assert.Equal("treasury", treasury.screen);
+            Assert.True(treasury.matches < 10);
+        }
+        using (var panel = Device.Picture(g => { Device.Text(g, "85000", 240, 540, 30, Brushes.Red); using (var b = new SolidBrush(Color.FromArgb(240, 200, 40))) g.FillEllipse(b, 345, 545, 30, 34); }, 1600, 900, "Pet House", 680, 40, "Electro Owl", 220, 300, "Upgrade", 250, 480, "Mighty Yak", 620, 300, "Max", 680, 480))
+        {
+            var cards = inspect(panel, "@pet-cards").cards;
+            var owl = cards.Single(c => c.name == "Electro Owl");
+            Assert.Equal(("upgrade", true, 0, 85000L), (owl.state, owl.red, owl.resource, owl.cost));
+            Assert.Equal("max", cards.Single(c => c.name == "Mighty Yak").state);
+        }
+    }
+
+    [Fact]
     public void KnownPanelClosesByItsRedCloseButtonOnly()
     {
         using var d = new Device();
         d.Scene("panel", g => { Fill(g, Color.FromArgb(220, 40, 40), 1280, 80, 40, 40); using (var pen = new Pen(Color.White, 5)) { g.DrawLine(pen, 1288, 88, 1312, 112); g.DrawLine(pen, 1312, 88, 1288, 112); } }, 1600, 900, "Lab Research", 600, 40);
-        Home(d, "home", 0, 0);
         d.Scene("home", g => Fill(g, Color.FromArgb(220, 40, 40), 1200, 100, 200, 30), 1600, 900, "Attack", 40, 820, "Shop", 1460, 820);
         Func<bool> close = () => { using (var frame = HomeAttackEngine.Capture(d.Instance, CancellationToken.None).GetAwaiter().GetResult()) return ((System.Threading.Tasks.Task<bool>)typeof(HomeAttackEngine).GetMethod("CloseKnownTaskPanel", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { frame, d.Instance, CancellationToken.None })).GetAwaiter().GetResult(); };
         d.Show("panel");
