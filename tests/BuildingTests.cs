@@ -10,23 +10,7 @@ public class BuildingTests
 {
     static readonly Rectangle Village = new Rectangle(250, 150, 1100, 570);
 
-    /// <summary>
-    /// Fills the HUD digit templates with 24x16 grids sampled from the glyphs the scenes draw.
-    /// </summary>
-    static BuildingTests()
-    {
-        var templates = (byte[])typeof(ClashDigitScanner).GetField("Templates", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        Func<Color, bool> text = c => Math.Min(c.R, Math.Min(c.G, c.B)) > 175;
-        for (int d = 0; d < 10; d++)
-            using (var glyph = Device.Picture(null, 40, 50, d.ToString(), 5, 5))
-            {
-                var ink = (from x in Enumerable.Range(0, 40) from y in Enumerable.Range(0, 50) where text(glyph.GetPixel(x, y)) select new Point(x, y)).ToList();
-                int left = ink.Min(p => p.X), top = ink.Min(p => p.Y), w = ink.Max(p => p.X) - left + 1, h = ink.Max(p => p.Y) - top + 1;
-                for (int row = 0; row < 24; row++)
-                    for (int col = 0; col < 16; col++)
-                        templates[d * 384 + row * 16 + col] = (byte)(text(glyph.GetPixel(left + (int)((col + .5) * w / 16), top + (int)((row + .5) * h / 24))) ? 1 : 0);
-            }
-    }
+    public BuildingTests() { Device.FillDigits(Device.Regular); }
 
     /// <summary>
     /// A home village with the gold and dark elixir counters and any other words.

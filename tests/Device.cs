@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -54,6 +55,32 @@ public sealed class Device : IDisposable
     {
         using (var font = new Font("DejaVu Sans", size, GraphicsUnit.Pixel)) g.DrawString(text, font, brush ?? Brushes.White, x, y);
     }
+
+    /// <summary>
+    /// A glyph's 24x16 grid of ink, sampled at cell centres over its box as the program's readers do.
+    /// </summary>
+    public static byte[] Grid(string glyph, Font font)
+    {
+        using (var image = Picture(g => g.DrawString(glyph, font, Brushes.White, 10, 10), 80, 80))
+        {
+            Func<Color, bool> light = c => c.R > 200 && c.G > 200 && c.B > 100;
+            var ink = Enumerable.Range(0, 6400).Where(i => light(image.GetPixel(i % 80, i / 80))).ToList();
+            int left = ink.Min(i => i % 80), right = ink.Max(i => i % 80), top = ink.Min(i => i / 80), bottom = ink.Max(i => i / 80);
+            return Enumerable.Range(0, 384).Select(i => (byte)(light(image.GetPixel(left + (int)((i % 16 + .5) * (right - left + 1) / 16), top + (int)((i / 16 + .5) * (bottom - top + 1) / 24))) ? 1 : 0)).ToArray();
+        }
+    }
+
+    /// <summary>
+    /// Fills ClashDigitScanner's blank digit templates from the font the scenes draw with; the
+    /// program itself never does.
+    /// </summary>
+    public static void FillDigits(Font font)
+    {
+        var templates = (byte[])typeof(ClashDigitScanner).GetField("Templates", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        for (int d = 0; d < 10; d++) Grid(d.ToString(), font).CopyTo(templates, d * 384);
+    }
+
+    public static readonly Font Regular = new Font("DejaVu Sans", 30, GraphicsUnit.Pixel);
 
     public void Show(string name) { File.WriteAllText(Path.Combine(Folder, "current"), name); }
 

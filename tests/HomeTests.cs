@@ -22,23 +22,10 @@ public class HomeTests : IDisposable
 
     static T Field<T>(Type type, string name) { return (T)type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); }
 
-    static bool Light(Color c) { return c.R > 200 && c.G > 200 && c.B > 100; }
-
-    /// <summary>A glyph's 24x16 grid, sampled at cell centres over its box as the readers do.</summary>
-    static byte[] Grid(string glyph)
-    {
-        using (var image = Device.Picture(g => g.DrawString(glyph, Bold, Brushes.White, 10, 10), 80, 80))
-        {
-            var ink = Enumerable.Range(0, 6400).Where(i => Light(image.GetPixel(i % 80, i / 80))).ToList();
-            int left = ink.Min(i => i % 80), right = ink.Max(i => i % 80), top = ink.Min(i => i / 80), bottom = ink.Max(i => i / 80);
-            return Enumerable.Range(0, 384).Select(i => (byte)(Light(image.GetPixel(left + (int)((i % 16 + .5) * (right - left + 1) / 16), top + (int)((i / 16 + .5) * (bottom - top + 1) / 24))) ? 1 : 0)).ToArray();
-        }
-    }
-
     public HomeTests()
     {
-        for (int d = 0; d < 10; d++) Grid(d.ToString()).CopyTo(Digits, d * 384);
-        for (int i = 0; i < 3; i++) Grid(new[] { "W", ")", "x" }[i]).CopyTo(Markers[i], 0);
+        Device.FillDigits(Bold);
+        for (int i = 0; i < 3; i++) Device.Grid(new[] { "W", ")", "x" }[i], Bold).CopyTo(Markers[i], 0);
         for (int i = 0; i < Samples.Length; i++) { var c = Bubbles[i / 768]; Samples[i] = new[] { c.R, c.G, c.B }[i % 3]; }
     }
 

@@ -45,7 +45,7 @@ public class MainFormTests
             Assert.Equal("Unicorn", Get<ComboBox>(form, "Pet").SelectedItem);
 
             Get<Button>(form, "Start").PerformClick();
-            Until(() => Get<TextBox>(form, "Log").Text.Contains("Checking for the Home Village before starting tasks."));
+            Until(() => Get<TextBox>(form, "Log").Text.Contains("Home Village verified. Starting selected tasks."), 90);
             var saved = ProfileStore.LoadProfile();
             Assert.True(saved.ClearTombstones);
             Assert.Equal(12, saved.WallsToUpgrade);
