@@ -103,8 +103,7 @@ namespace Windows.Graphics.Imaging
         readonly byte[] image;
         BitmapDecoder(byte[] image) { this.image = image; }
 
-        // Takes the bytes from the stream's current position on. They are passed on undecoded:
-        // the caller hands over PNG, and tesseract tells picture formats apart by their content.
+        // Takes the picture's bytes from the stream's current position on; recognition decodes them.
         public static IAsyncOperation<BitmapDecoder> CreateAsync(InMemoryRandomAccessStream stream)
         {
             var bytes = new MemoryStream();
@@ -151,7 +150,18 @@ namespace Windows.Media.Ocr
         static OcrResult Recognize(byte[] png)
         {
             var file = Path.Combine(Path.GetTempPath(), "ocr-" + Guid.NewGuid().ToString("N") + ".png");
-            File.WriteAllBytes(file, png);
+            // A margin of the corner colour lets tesseract read a short strip that the text fills;
+            // around a whole screen it would hide framed panels' text.
+            int margin;
+            using (var picture = new System.Drawing.Bitmap(new MemoryStream(png)))
+            {
+                margin = picture.Height < 100 ? 20 : 0;
+                using (var framed = new System.Drawing.Bitmap(picture.Width + 2 * margin, picture.Height + 2 * margin))
+                {
+                    using (var g = System.Drawing.Graphics.FromImage(framed)) { g.Clear(picture.GetPixel(0, 0)); g.DrawImage(picture, margin, margin, picture.Width, picture.Height); }
+                    framed.Save(file, System.Drawing.Imaging.ImageFormat.Png);
+                }
+            }
             string tsv;
             try { tsv = Run("\"" + file + "\" stdout -l eng --psm 11 tsv"); }
             finally { File.Delete(file); }
@@ -163,7 +173,7 @@ namespace Windows.Media.Ocr
                 if (row.Length < 12 || row[0] != "5" || string.IsNullOrWhiteSpace(row[11])) continue;
                 if (double.Parse(row[10], CultureInfo.InvariantCulture) < 0) continue;
                 var n = row.Skip(6).Take(4).Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-                var word = new OcrWord(row[11].Trim(), new Rect(n[0], n[1], n[2], n[3]));
+                var word = new OcrWord(row[11].Trim(), new Rect(n[0] - margin, n[1] - margin, n[2], n[3]));
                 var key = row[2] + "/" + row[3] + "/" + row[4];
                 if (lines.Count == 0 || lines[lines.Count - 1].Key != key) lines.Add(new KeyValuePair<string, List<OcrWord>>(key, new List<OcrWord>()));
                 lines[lines.Count - 1].Value.Add(word);
