@@ -8,13 +8,6 @@ using System.Threading.Tasks;
 public static class BuilderUpgradeEngine
 {
     /// <summary>
-    /// The title strip of the upgrade dialog and of the laboratory panel, as CloseKnownTaskPanel reads it.
-    /// </summary>
-    internal static readonly Rectangle PanelTitle = new Rectangle(360, 25, 900, 70);
-
-    internal static string Clean(string text) { return Regex.Replace((text ?? "").ToLowerInvariant(), "[^a-z]", ""); }
-
-    /// <summary>
     /// Bits of the resources at 90% of their storage limit or more: 1 gold, 2 elixir, 4 dark
     /// elixir. A resource without a limit or a reading is not ready.
     /// </summary>
@@ -44,7 +37,7 @@ public static class BuilderUpgradeEngine
     {
         using (var dialog = await HomeAttackEngine.Capture(device, token))
         {
-            string title = Clean(await HomeAttackEngine.RegionText(dialog.Image, PanelTitle, token));
+            string title = BuildingNavigator.Clean(await HomeAttackEngine.RegionText(dialog.Image, BuildingNavigator.PanelTitle, token));
             var button = HomeAttackEngine.WordsCentre(dialog.Text, "Confirm");
             if (!title.StartsWith("upgrade") || !title.Contains("tolevel") || button == null || !HelperEngine.EnabledAssign(dialog.Image, button.Value)) return false;
             await HomeAttackEngine.Tap(device, button.Value, token);
@@ -97,7 +90,7 @@ public static class BuilderUpgradeEngine
         using (var selected = await HomeAttackEngine.Capture(device, token))
         {
             var upgrade = HomeAttackEngine.WordsCentre(selected.Text, "Upgrade");
-            if (!Clean(await HomeAttackEngine.RegionText(selected.Image, new Rectangle(480, 560, 640, 65), token)).Contains(Clean(name)) || upgrade == null)
+            if (!BuildingNavigator.Clean(await HomeAttackEngine.RegionText(selected.Image, BuildingNavigator.TitleStrip, token)).Contains(BuildingNavigator.Clean(name)) || upgrade == null)
             { report(name + " was not selected with its Upgrade button; skipped."); await ReturnHome(device, token); return; }
             report("Upgrading " + name + ".");
             await HomeAttackEngine.Tap(device, upgrade.Value, token);
@@ -135,7 +128,7 @@ public static class LaboratoryUpgradeEngine
         Point? card;
         using (var panel = await HomeAttackEngine.Capture(device, token))
         {
-            string title = BuilderUpgradeEngine.Clean(await HomeAttackEngine.RegionText(panel.Image, BuilderUpgradeEngine.PanelTitle, token));
+            string title = BuildingNavigator.Clean(await HomeAttackEngine.RegionText(panel.Image, BuildingNavigator.PanelTitle, token));
             card = title.Contains("choosewhattoupgrade") ? HomeAttackEngine.FirstResearch(panel) : null;
             if (card == null) report(title.Contains("upgradeinprogress") ? "Laboratory is busy; research skipped." : title.Contains("choosewhattoupgrade") ? "No affordable research; skipped." : "Research panel did not open; skipped.");
         }
@@ -145,7 +138,7 @@ public static class LaboratoryUpgradeEngine
         await Task.Delay(450, token);
         if (!await BuilderUpgradeEngine.Confirm(device, token)) report("Research confirmation not found; skipped.");
         else using (var after = await HomeAttackEngine.Capture(device, token))
-            report(BuilderUpgradeEngine.Clean(await HomeAttackEngine.RegionText(after.Image, BuilderUpgradeEngine.PanelTitle, token)).Contains("upgradeinprogress") ? "Research started." : "Research start not confirmed; will check again.");
+            report(BuildingNavigator.Clean(await HomeAttackEngine.RegionText(after.Image, BuildingNavigator.PanelTitle, token)).Contains("upgradeinprogress") ? "Research started." : "Research start not confirmed; will check again.");
         await BuilderUpgradeEngine.ReturnHome(device, token);
     }
 }

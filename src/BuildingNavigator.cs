@@ -51,7 +51,7 @@ public static class BuildingNavigator
     /// A selected building's name and level show in the title strip, its buttons in the row below;
     /// a full-screen panel's title is read where CloseKnownTaskPanel reads it.
     /// </summary>
-    static readonly Rectangle TitleStrip = new Rectangle(480, 560, 640, 65), ButtonRow = new Rectangle(250, 740, 1100, 140), PanelTitle = new Rectangle(360, 25, 900, 70);
+    internal static readonly Rectangle TitleStrip = new Rectangle(480, 560, 640, 65), ButtonRow = new Rectangle(250, 740, 1100, 140), PanelTitle = new Rectangle(360, 25, 900, 70);
 
     /// <summary>
     /// Tap points over the village (x 250..1350, y 150..720), from its centre outward, kept clear of
@@ -60,15 +60,16 @@ public static class BuildingNavigator
     static readonly Point[] Candidates = (from y in new[] { 215, 365, 515 } from x in new[] { 360, 580, 800, 1020, 1240 } orderby Math.Abs(x - 800) + Math.Abs(y - 435) select new Point(x, y)).ToArray();
     static readonly ConcurrentDictionary<string, Point> Remembered = new ConcurrentDictionary<string, Point>();
 
-    static string Clean(string text) => Regex.Replace((text ?? "").ToLowerInvariant(), "[^a-z]", "");
+    internal static string Clean(string text) => Regex.Replace((text ?? "").ToLowerInvariant(), "[^a-z]", "");
     static IEnumerable<OcrWord> Words(OcrResult text) => text.Lines.SelectMany(line => line.Words);
-    static Point Centre(OcrWord word) => new Point((int)(word.BoundingRect.X + word.BoundingRect.Width / 2), (int)(word.BoundingRect.Y + word.BoundingRect.Height / 2));
+    internal static Point Centre(OcrWord word) => new Point((int)(word.BoundingRect.X + word.BoundingRect.Width / 2), (int)(word.BoundingRect.Y + word.BoundingRect.Height / 2));
     static Rectangle Box(IEnumerable<OcrWord> words) => Rectangle.FromLTRB((int)words.Min(w => w.BoundingRect.X), (int)words.Min(w => w.BoundingRect.Y), (int)words.Max(w => w.BoundingRect.Right), (int)words.Max(w => w.BoundingRect.Bottom));
     /// <summary>
     /// The letters of the words whose centres lie in area.
     /// </summary>
     static string Read(OcrResult text, Rectangle area) => Clean(string.Concat(Words(text).Where(w => area.Contains(Centre(w))).Select(w => w.Text)));
-    static Point? Find(OcrResult text, Rectangle area, string label) => Words(text).Where(w => Clean(w.Text) == Clean(label) && area.Contains(Centre(w))).Select(w => (Point?)Centre(w)).FirstOrDefault();
+    internal static Point? Find(OcrResult text, Rectangle area, string label) => FindAll(text, area, label).Select(p => (Point?)p).FirstOrDefault();
+    internal static IEnumerable<Point> FindAll(OcrResult text, Rectangle area, string label) => Words(text).Where(w => Clean(w.Text) == Clean(label) && area.Contains(Centre(w))).Select(Centre);
     /// <summary>
     /// Words of digits only, as a cost shows.
     /// </summary>
@@ -99,14 +100,14 @@ public static class BuildingNavigator
 
     /// <summary>
     /// The resource of a cost by its icon's colour: 0 gold (yellow), 1 elixir (pink), 2 dark elixir
-    /// (dark violet); -1 when none shows.
+    /// (dark violet); -1 when none shows. Pixels are sampled every step.
     /// </summary>
-    static int Resource(Bitmap image, Rectangle icon)
+    internal static int Resource(Bitmap image, Rectangle icon, int step = 2)
     {
         var counts = new[] {
-            Count(image, icon, c => c.R > 180 && c.G > 140 && c.B < 90),
-            Count(image, icon, c => c.R > 150 && c.B > 120 && c.G < c.R * 0.7),
-            Count(image, icon, c => c.B > c.G + 20 && c.R > c.G && c.R + c.G + c.B < 330) };
+            Count(image, icon, c => c.R > 180 && c.G > 140 && c.B < 90, step),
+            Count(image, icon, c => c.R > 150 && c.B > 120 && c.G < c.R * 0.7, step),
+            Count(image, icon, c => c.B > c.G + 20 && c.R > c.G && c.R + c.G + c.B < 330, step) };
         int best = Array.IndexOf(counts, counts.Max());
         return counts[best] >= 10 ? best : -1;
     }

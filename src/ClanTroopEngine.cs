@@ -23,8 +23,6 @@ using System.Threading.Tasks;
 /// </summary>
 public static class ClanTroopEngine
 {
-    static readonly Rectangle TitleStrip = new Rectangle(480, 560, 640, 65);
-    static readonly Rectangle ActionRow = new Rectangle(250, 740, 1100, 140);
     static readonly Rectangle ChatTab = new Rectangle(0, 150, 150, 600);
     static readonly Rectangle DonateColumn = new Rectangle(450, 90, 250, 800);
     static readonly Rectangle TroopList = new Rectangle(720, 250, 780, 500);
@@ -69,7 +67,7 @@ public static class ClanTroopEngine
         }
         using (var selected = await HomeAttackEngine.Capture(device, token))
         {
-            var button = Word(selected.Text, "Request", ActionRow);
+            var button = BuildingNavigator.Find(selected.Text, BuildingNavigator.ButtonRow, "Request");
             if (button == null)
             {
                 report("Request button not shown; skipping troop request.");
@@ -104,7 +102,7 @@ public static class ClanTroopEngine
         report("Checking clan chat for donation requests.");
         using (var screen = await HomeAttackEngine.Capture(device, token))
         {
-            var tab = Word(screen.Text, "Chat", ChatTab);
+            var tab = BuildingNavigator.Find(screen.Text, ChatTab, "Chat");
             if (tab == null)
             {
                 report("Clan chat tab not found; skipping donations.");
@@ -115,7 +113,7 @@ public static class ClanTroopEngine
         await Task.Delay(600, token);
         List<Point> buttons;
         using (var chat = await HomeAttackEngine.Capture(device, token))
-            buttons = Words(chat.Text, "Donate", DonateColumn).ToList();
+            buttons = BuildingNavigator.FindAll(chat.Text, DonateColumn, "Donate").ToList();
         if (buttons.Count == 0) report("No donation requests in clan chat.");
         foreach (var button in buttons)
         {
@@ -125,11 +123,11 @@ public static class ClanTroopEngine
             {
                 // Every name of letters only in the list is a troop offered; counts are skipped.
                 var troops = window.Text.Lines.SelectMany(l => l.Words)
-                    .Where(w => Inside(w, TroopList) && Regex.IsMatch(w.Text, "^[A-Za-z]{3,}$")).ToList();
+                    .Where(w => TroopList.Contains(BuildingNavigator.Centre(w)) && Regex.IsMatch(w.Text, "^[A-Za-z]{3,}$")).ToList();
                 if (troops.Count == 0) report("No troops offered for this request; skipping it.");
                 foreach (var troop in troops)
                 {
-                    await HomeAttackEngine.Tap(device, Centre(troop), token);
+                    await HomeAttackEngine.Tap(device, BuildingNavigator.Centre(troop), token);
                     await Task.Delay(150, token);
                 }
                 if (troops.Count > 0) report("Donated " + string.Join(", ", troops.Select(t => t.Text)) + ".");
@@ -149,7 +147,7 @@ public static class ClanTroopEngine
         for (int attempt = 0; attempt < 3; attempt++)
         {
             using (var frame = await HomeAttackEngine.Capture(device, token))
-                if (frame.Screen == GameScreen.HomeVillage && (await HomeAttackEngine.RegionText(frame.Image, TitleStrip, token)).Trim() == "") return;
+                if (frame.Screen == GameScreen.HomeVillage && (await HomeAttackEngine.RegionText(frame.Image, BuildingNavigator.TitleStrip, token)).Trim() == "") return;
             await HomeAttackEngine.Tap(device, new Point(800, 50), token);
             await Task.Delay(300, token);
         }
@@ -189,28 +187,5 @@ public static class ClanTroopEngine
                 if (c.G > 140 && c.G > c.R * 1.10 && c.G > c.B * 1.40) green++;
             }
         return green > total / 3;
-    }
-
-    static IEnumerable<Point> Words(Windows.Media.Ocr.OcrResult text, string label, Rectangle area)
-    {
-        return text.Lines.SelectMany(l => l.Words)
-            .Where(w => Inside(w, area) && Regex.Replace(w.Text.ToLowerInvariant(), "[^a-z]", "") == label.ToLowerInvariant())
-            .Select(Centre);
-    }
-
-    static Point? Word(Windows.Media.Ocr.OcrResult text, string label, Rectangle area)
-    {
-        return Words(text, label, area).Select(p => (Point?)p).FirstOrDefault();
-    }
-
-    static bool Inside(Windows.Media.Ocr.OcrWord word, Rectangle area)
-    {
-        return area.Contains(Centre(word));
-    }
-
-    static Point Centre(Windows.Media.Ocr.OcrWord word)
-    {
-        var box = word.BoundingRect;
-        return new Point((int)(box.X + box.Width / 2), (int)(box.Y + box.Height / 2));
     }
 }

@@ -8,23 +8,13 @@ using System.Threading.Tasks;
 public static partial class HomeAttackEngine
 {
     /// <summary>
-    /// The resource bit of a cost by its icon's colour in the cost box, with BuildingNavigator's
-    /// colour rules: 1 gold (yellow), 2 elixir (pink), 4 dark elixir (dark violet); 0 when no colour
-    /// has ten pixels.
+    /// The resource bit of a cost by its icon's colour in the cost box, as BuildingNavigator reads
+    /// it: 1 gold, 2 elixir, 4 dark elixir; 0 when no colour shows.
     /// </summary>
     static int CostResource(Bitmap image, Rectangle bounds)
     {
-        var counts = new int[3];
-        for (int y = bounds.Top; y < bounds.Bottom; y++)
-        for (int x = bounds.Left; x < bounds.Right; x++)
-        {
-            var c = image.GetPixel(x, y);
-            if (c.R > 180 && c.G > 140 && c.B < 90) counts[0]++;
-            if (c.R > 150 && c.B > 120 && c.G < c.R * 0.7) counts[1]++;
-            if (c.B > c.G + 20 && c.R > c.G && c.R + c.G + c.B < 330) counts[2]++;
-        }
-        int best = Array.IndexOf(counts, counts.Max());
-        return counts[best] >= 10 ? 1 << best : 0;
+        int resource = BuildingNavigator.Resource(image, bounds, 1);
+        return resource < 0 ? 0 : 1 << resource;
     }
 
     /// <summary>
