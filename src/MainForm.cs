@@ -63,14 +63,14 @@ public sealed class MainForm : Form
             Place(limits, new Label { Text = Caption(numbers[i].Name), TextAlign = ContentAlignment.MiddleLeft }, i % 2, i / 2, 1);
         }
 
-        var statistics = Section(middle, "Statistics", 5).Item1;
+        var statistics = Section(middle, "Statistics", 6).Item1;
         Range.Items.AddRange(new object[] { "Current session", "Last 7 days", "All time", "Last 30 days" });
         Range.SelectedIndexChanged += (s, e) => ShowStatistics();
         Place(statistics, Range, 0, 0, 1);
         Place(statistics, NewSession, 1, 0, 1);
         NewSession.Click += (s, e) => { if (runTime.IsRunning) runTime.Restart(); else runTime.Reset(); ProfileStore.BeginStatisticsSession(); };
         Place(statistics, Figures, 0, 1, 2);
-        Figures.Height = 4 * 32 - 4;
+        Figures.Height = 5 * 32 - 4;
 
         var top = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 84, Padding = new Padding(0, 8, 8, 0) };
         Devices.Width = 250;
