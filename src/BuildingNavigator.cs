@@ -75,9 +75,9 @@ public static class BuildingNavigator
     /// </summary>
     static bool Digits(OcrWord word) => Clean(word.Text).Length == 0 && Regex.IsMatch(word.Text, "[0-9]");
 
-    static bool Red(Color c) => c.R > 140 && c.R > c.G * 1.5 && c.R > c.B * 1.4;
-    static bool Green(Color c) => c.G > 140 && c.G > c.R * 1.10 && c.G > c.B * 1.40;
-    static int Count(Bitmap image, Rectangle area, Func<Color, bool> test, int step = 2)
+    internal static bool Red(Color c) => c.R > 140 && c.R > c.G * 1.5 && c.R > c.B * 1.4;
+    internal static bool Green(Color c) => c.G > 140 && c.G > c.R * 1.10 && c.G > c.B * 1.40;
+    internal static int Count(Bitmap image, Rectangle area, Func<Color, bool> test, int step = 2)
     {
         area.Intersect(new Rectangle(0, 0, image.Width, image.Height));
         int count = 0;
@@ -85,6 +85,15 @@ public static class BuildingNavigator
             for (int x = area.Left; x < area.Right; x += step)
                 if (test(image.GetPixel(x, y))) count++;
         return count;
+    }
+    /// <summary>
+    /// Green over more than a third of the points sampled every step in area, as
+    /// ArmySlotEngine.Confirmation tests its OKAY button.
+    /// </summary>
+    internal static bool MostlyGreen(Bitmap image, Rectangle area, int step)
+    {
+        area.Intersect(new Rectangle(0, 0, image.Width, image.Height));
+        return Count(image, area, Green, step) > (area.Width + step - 1) / step * ((area.Height + step - 1) / step) / 3;
     }
     /// <summary>
     /// The box of the pixels in area that pass test, or null when none does.
@@ -315,8 +324,8 @@ public static class VillageExtrasEngine
     {
         using (var frame = await HomeAttackEngine.Capture(device, token))
         {
-            var at = HomeAttackEngine.WordsCentre(frame.Text, label);
-            if (at == null || at.Value.Y < 740) return false;
+            var at = BuildingNavigator.Find(frame.Text, BuildingNavigator.ButtonRow, label);
+            if (at == null) return false;
             await HomeAttackEngine.Tap(device, at.Value, token);
         }
         await Task.Delay(400, token);

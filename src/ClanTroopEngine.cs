@@ -73,7 +73,8 @@ public static class ClanTroopEngine
                 report("Request button not shown; skipping troop request.");
                 return;
             }
-            if (!Green(selected.Image, button.Value))
+            // Green over the button's face, the 100 by 50 box above its label.
+            if (!BuildingNavigator.MostlyGreen(selected.Image, new Rectangle(button.Value.X - 50, button.Value.Y - 75, 100, 50), 3))
             {
                 RequestPending.TryGetValue(device.Serial, out var pending);
                 report(pending ? "Troop request pending; skipping." : "Troop request not offered; skipping.");
@@ -159,33 +160,11 @@ public static class ClanTroopEngine
     /// </summary>
     static async Task Close(EmulatorInstance device, Point target, CancellationToken token)
     {
-        int red = 0;
+        int red;
         using (var frame = await HomeAttackEngine.Capture(device, token))
-            for (int y = target.Y - 15; y < target.Y + 15; y += 2)
-                for (int x = target.X - 15; x < target.X + 15; x += 2)
-                {
-                    var c = frame.Image.GetPixel(x, y);
-                    if (c.R > 140 && c.R > c.G * 1.5 && c.R > c.B * 1.4) red++;
-                }
+            red = BuildingNavigator.Count(frame.Image, new Rectangle(target.X - 15, target.Y - 15, 30, 30), BuildingNavigator.Red);
         if (red <= 30) return;
         await HomeAttackEngine.Tap(device, target, token);
         await Task.Delay(300, token);
-    }
-
-    /// <summary>
-    /// Green over more than a third of the button's face, the 100 by 50 box above its label, as
-    /// ArmySlotEngine.Confirmation tests the OKAY button.
-    /// </summary>
-    static bool Green(Bitmap image, Point label)
-    {
-        int green = 0, total = 0;
-        for (int y = label.Y - 75; y < label.Y - 25; y += 3)
-            for (int x = label.X - 50; x < label.X + 50; x += 3)
-            {
-                var c = image.GetPixel(x, y);
-                total++;
-                if (c.G > 140 && c.G > c.R * 1.10 && c.G > c.B * 1.40) green++;
-            }
-        return green > total / 3;
     }
 }

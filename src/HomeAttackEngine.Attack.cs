@@ -67,15 +67,7 @@ public static partial class HomeAttackEngine
         using (var area = image.Clone(ArmyAttackArea, image.PixelFormat)) label = WordsCentre(await Ocr(area, token), "Attack");
         if (label == null) return null;
         var centre = new Point(ArmyAttackArea.X + label.Value.X, ArmyAttackArea.Y + label.Value.Y);
-        int green = 0, total = 0;
-        for (int y = centre.Y - 35; y < centre.Y + 35; y += 4)
-        for (int x = centre.X - 100; x < centre.X + 100; x += 4)
-        {
-            Color pixel = image.GetPixel(x, y);
-            total++;
-            if (pixel.G > 140 && pixel.G > pixel.R * 1.10 && pixel.G > pixel.B * 1.40) green++;
-        }
-        return green > total / 3 ? centre : null;
+        return BuildingNavigator.MostlyGreen(image, new Rectangle(centre.X - 100, centre.Y - 35, 200, 70), 4) ? centre : null;
     }
 
     static Task<string> ReadAttackCooldown(Bitmap image, CancellationToken token)

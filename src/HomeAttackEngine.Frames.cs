@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -76,14 +75,13 @@ public static partial class HomeAttackEngine
     /// </summary>
     internal static Point? WordsCentre(Windows.Media.Ocr.OcrResult text, string label)
     {
-        Func<string, string> clean = s => Regex.Replace(s.ToLowerInvariant(), "[^a-z0-9]", "");
-        var wanted = label.Split(' ').Select(clean).ToArray();
+        var wanted = label.Split(' ').Select(Clean).ToArray();
         foreach (var line in text.Lines)
         {
             var words = line.Words.ToList();
             for (int start = 0; start + wanted.Length <= words.Count; start++)
             {
-                if (!wanted.Select((w, i) => clean(words[start + i].Text) == w).All(x => x)) continue;
+                if (!wanted.Select((w, i) => Clean(words[start + i].Text) == w).All(x => x)) continue;
                 var first = words[start].BoundingRect; var last = words[start + wanted.Length - 1].BoundingRect;
                 double top = Math.Min(first.Y, last.Y), bottom = Math.Max(first.Bottom, last.Bottom);
                 return new Point((int)((first.X + last.Right) / 2), (int)((top + bottom) / 2));

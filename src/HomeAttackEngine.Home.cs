@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -46,7 +45,7 @@ public static partial class HomeAttackEngine
     /// </summary>
     internal static async Task<bool> BuilderListVisible(Bitmap image, CancellationToken token)
     {
-        string text = Regex.Replace((await RegionText(image, BuilderRows, token)).ToLowerInvariant(), "[^a-z]", "");
+        string text = BuildingNavigator.Clean(await RegionText(image, BuilderRows, token));
         return text.Contains("suggestedupgrades") || text.Contains("upgradesinprogress") || text.Contains("otherupgrades");
     }
 
@@ -58,7 +57,7 @@ public static partial class HomeAttackEngine
         using (var rows = image.Clone(BuilderRows, image.PixelFormat))
             foreach (var word in (await Ocr(rows, token)).Lines.SelectMany(line => line.Words))
             {
-                string name = Regex.Replace(word.Text.ToLowerInvariant(), "[^a-z]", "");
+                string name = BuildingNavigator.Clean(word.Text);
                 if (name == "wall" || name == "walls") return new Point(BuilderRows.X + BuilderRows.Width / 2, BuilderRows.Y + (int)(word.BoundingRect.Y + word.BoundingRect.Height / 2));
             }
         return null;

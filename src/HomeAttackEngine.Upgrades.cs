@@ -29,7 +29,7 @@ public static partial class HomeAttackEngine
         bool suggested = false;
         foreach (var words in text.Lines.Select(line => line.Words.Where(w => w.BoundingRect.X < 300).ToList()).Where(w => w.Count > 0).OrderBy(w => w[0].BoundingRect.Y))
         {
-            string name = string.Join(" ", words.Select(w => w.Text)), key = Regex.Replace(name.ToLowerInvariant(), "[^a-z]", "");
+            string name = string.Join(" ", words.Select(w => w.Text)), key = BuildingNavigator.Clean(name);
             if (key.Contains("upgrades")) { suggested = key.Contains("suggested"); continue; }
             if (!suggested || key.Length == 0 || key == "wall" || key == "walls") continue;
             int y = BuilderRows.Y + (int)(words[0].BoundingRect.Y + words[0].BoundingRect.Height / 2);
