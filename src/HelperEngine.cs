@@ -125,7 +125,7 @@ public static class HelperEngine
         for(int i=0;i<5;i++)
         using(BattleFrame frame=await HomeAttackEngine.Capture(device,token))
         {
-            Point? target=await CloseTarget(frame.Image,kind,frame.Text.Text,token);
+            Point? target=await CloseTarget(frame.Image,kind,frame.Text?.Text,token);
             if(target.HasValue)await HomeAttackEngine.Tap(device,target.Value,token); else if(frame.Screen==GameScreen.HomeVillage)return;
             await Task.Delay(250,token);
         }

@@ -83,7 +83,7 @@ public static partial class HomeAttackEngine
                         {
                             // Throws on the fourth unconfirmed selection. Each earlier one reopens
                             // the list and retries.
-                            if(++failures>3)throw new Exception(
+                            if(++failures>3)throw new WallConfirmationException(
                                 "Wall selection could not be confirmed after three retries.");
                             await EnsureBuilderListOpen(device,token,dir);
                             continue;
@@ -443,7 +443,7 @@ public static partial class HomeAttackEngine
         for(int helperKind=0;helperKind<2;helperKind++)
         {
             if(!await HelperEngine.IsHelper(frame.Image,helperKind,token))continue;
-            var helperClose=await HelperEngine.CloseTarget(frame.Image,helperKind,frame.Text.Text,token);
+            var helperClose=await HelperEngine.CloseTarget(frame.Image,helperKind,frame.Text?.Text,token);
             if(helperClose!=null)
             {
                 await Tap(device,helperClose.Value,token);
