@@ -22,8 +22,8 @@ public sealed class LockIcon : Control
         using (var pen = new Pen(ForeColor, 1.8f))
         using (var brush = new SolidBrush(ForeColor))
         {
-            // The upper half-ellipse forms the shackle, and its ends at y 5.5 reach into the body.
-            e.Graphics.DrawArc(pen, 3, 0, 9, 11, 180, 180);
+            // The upper half-ellipse forms the shackle, and its ends at y 8 meet the body's top edge.
+            e.Graphics.DrawArc(pen, 3, 0, 9, 16, 180, 180);
             // The body spans 1..14 by 8..17, so its right and bottom edges fall on the last pixel.
             e.Graphics.DrawRectangle(pen, 1, 8, 13, 9);
             e.Graphics.FillEllipse(brush, 6, 11, 3, 3);
