@@ -244,10 +244,10 @@ public static partial class HomeAttackEngine
                     {
                         await ClickRanked(frame,device,token);unrankedConfirmed=true;break;
                     }
-                    string cooldownImage=await ReadAttackCooldown(frame.Image,token);
-                    if(ScreenDetector.HasAttackCooldown(cooldownImage)||ScreenDetector.HasAttackCooldown(frame.Text.Text))
+                    string cooldownText=await ReadAttackCooldown(frame.Image,token);
+                    if(ScreenDetector.HasAttackCooldown(cooldownText)||ScreenDetector.HasAttackCooldown(frame.Text.Text))
                     {
-                        int? remaining=ScreenDetector.AttackCooldownSeconds(cooldownImage)??ScreenDetector.AttackCooldownSeconds(frame.Text.Text);
+                        int? remaining=ScreenDetector.AttackCooldownSeconds(cooldownText)??ScreenDetector.AttackCooldownSeconds(frame.Text.Text);
                         // While waiting, the cooldown message repeats at most every 15 seconds.
                         if(!waitingForAttack||(DateTime.UtcNow-lastCooldownLog).TotalSeconds>=15)
                         {

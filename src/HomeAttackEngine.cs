@@ -198,11 +198,11 @@ public static partial class HomeAttackEngine
         for(int shiftY=-200;shiftY<=200;shiftY+=40)
             score(scale,800*(1-scale)+shiftX,380*(1-scale)+shiftY);
 
-        var note=best;
-        for(double scale=note.Scale-0.05;scale<=note.Scale+0.051;scale+=0.01)
+        var coarse=best;
+        for(double scale=coarse.Scale-0.05;scale<=coarse.Scale+0.051;scale+=0.01)
         for(int shiftX=-40;shiftX<=40;shiftX+=8)
         for(int shiftY=-40;shiftY<=40;shiftY+=8)
-            score(scale,note.X+shiftX,note.Y+shiftY);
+            score(scale,coarse.X+shiftX,coarse.Y+shiftY);
 
         var current=best;
         for(double scale=current.Scale-0.006;scale<=current.Scale+0.0061;scale+=0.002)
@@ -266,8 +266,8 @@ public static partial class HomeAttackEngine
 
     private static Point? HomeGroundCenterForPalette(Bitmap image,bool classic)
     {
-        var raw=new List<double>();
-        var vertical=new List<double>();
+        var sums=new List<double>();
+        var differences=new List<double>();
         for(int y=102;y<800;y+=3)
         for(int x=123;x<1460;x+=3)
         {
@@ -280,20 +280,20 @@ public static partial class HomeAttackEngine
                 c.B>green*0.51&&c.B<green*0.72;
             if(grass)
             {
-                raw.Add(x+1.5*y);
-                vertical.Add(x-1.5*y);
+                sums.Add(x+1.5*y);
+                differences.Add(x-1.5*y);
             }
         }
-        if(raw.Count<(classic?4000:1000))return null;
-        raw.Sort();vertical.Sort();
-        int low=raw.Count/50,high=raw.Count-1-low;
-        double width=raw[high]-raw[low];
-        double depth=vertical[high]-vertical[low];
+        if(sums.Count<(classic?4000:1000))return null;
+        sums.Sort();differences.Sort();
+        int low=sums.Count/50,high=sums.Count-1-low;
+        double width=sums[high]-sums[low];
+        double depth=differences[high]-differences[low];
         if(width<600||depth<600||width/depth<0.65||width/depth>1.55)return null;
-        double trimmedX=(raw[low]+raw[high])/2.0;
-        double trimmedY=(vertical[low]+vertical[high])/2.0;
-        return new Point((int)Math.Round((trimmedX+trimmedY)/2.0),
-                         (int)Math.Round((trimmedX-trimmedY)/3.0));
+        double sumCenter=(sums[low]+sums[high])/2.0;
+        double differenceCenter=(differences[low]+differences[high])/2.0;
+        return new Point((int)Math.Round((sumCenter+differenceCenter)/2.0),
+                         (int)Math.Round((sumCenter-differenceCenter)/3.0));
     }
 
     internal static async Task CenterHomeVillage(EmulatorInstance device,CancellationToken token,Action<string> report)
@@ -375,9 +375,9 @@ public static partial class HomeAttackEngine
                         SaveDeploymentFrame(context,after.Image,"pan-after");
                         if(!await AttackSurfaceVisible(device,after.Screen,token))
                             throw new Exception("Village preview changed while positioning the camera.");
-                        CameraTransform note=CameraOrCommand(before.Image,after.Image,1,shift.X,shift.Y,report);
-                        if(Math.Abs(note.Scale-1)>0.025)note=new CameraTransform{Scale=1,X=shift.X,Y=shift.Y};
-                        ApplyCamera(context,note);
+                        CameraTransform measured=CameraOrCommand(before.Image,after.Image,1,shift.X,shift.Y,report);
+                        if(Math.Abs(measured.Scale-1)>0.025)measured=new CameraTransform{Scale=1,X=shift.X,Y=shift.Y};
+                        ApplyCamera(context,measured);
                     }
                 }
             }
@@ -467,11 +467,11 @@ public static partial class HomeAttackEngine
         int left=points.Min(p=>p.X),right=points.Max(p=>p.X);
         int top=points.Min(p=>p.Y),bottom=points.Max(p=>p.Y);
         shift=Point.Empty;
-        int leftestSafeEdge=180;
-        if(right-left>1210||bottom-top>605-leftestSafeEdge)return false;
+        int topSafeEdge=180;
+        if(right-left>1210||bottom-top>605-topSafeEdge)return false;
         int moveX=0,moveY=0;
         if(left<320)moveX=320-left;else if(right>1530)moveX=1530-right;
-        if(top<leftestSafeEdge)moveY=leftestSafeEdge-top;
+        if(top<topSafeEdge)moveY=topSafeEdge-top;
         else if(bottom>605)moveY=605-bottom;
         shift=new Point(Math.Max(-280,Math.Min(280,moveX)),
                         Math.Max(-180,Math.Min(180,moveY)));
