@@ -100,9 +100,9 @@ public static partial class HomeAttackEngine
         for (int start = 0; start < glyphs.Count; start++)
         {
             if (GlyphDistance(glyphs[start].Item2, WallTitleMarkers[0]) > 45) continue;
-            for (int tenGap = 1; tenGap <= 2; tenGap++)
+            for (int levelDigits = 1; levelDigits <= 2; levelDigits++)
             {
-                int bracket = start + 10 + tenGap;
+                int bracket = start + 10 + levelDigits;
                 int capacityStart = bracket + 1;
                 if (bracket >= glyphs.Count || GlyphDistance(glyphs[bracket].Item2, WallTitleMarkers[1]) > 50 ||
                     (capacityStart < glyphs.Count && GlyphDistance(glyphs[capacityStart].Item2, WallTitleMarkers[2]) > 50)) continue;
@@ -295,10 +295,10 @@ public static partial class HomeAttackEngine
             {
                 var expected = template.GetPixel(column, row);
                 var actual = image.GetPixel(540 + column, 550 + row);
-                bool dark = Math.Min(expected.R, Math.Min(expected.G, expected.B)) > 175;
-                bool live = Math.Min(actual.R, Math.Min(actual.G, actual.B)) > 175;
-                if (dark || live) union++;
-                if (dark != live) different++;
+                bool expectedLight = Math.Min(expected.R, Math.Min(expected.G, expected.B)) > 175;
+                bool observedLight = Math.Min(actual.R, Math.Min(actual.G, actual.B)) > 175;
+                if (expectedLight || observedLight) union++;
+                if (expectedLight != observedLight) different++;
             }
         }
         // Only light pixels are compared. The red check at (700, 600) must pass before the
@@ -357,8 +357,7 @@ public static partial class HomeAttackEngine
             bool reducing = false;
             for (int adjust = 0; adjust < 350; adjust++)
             {
-                BattleFrame current;
-                using (current = await Capture(device, token))
+                using (BattleFrame current = await Capture(device, token))
                 {
                     panel = await ReadWallPanel(current.Image, token);
                     if (panel == null || panel.Count < 1) throw new Exception("Wall selection could not be read.");
@@ -389,8 +388,7 @@ public static partial class HomeAttackEngine
             for (int retry = 0; (expected <= 0) && retry < 2; retry++)
             {
                 await Task.Delay(250, token);
-                BattleFrame reread;
-                using (reread = await Capture(device, token)) { var refreshed = await ReadWallPanel(reread.Image, token); if (refreshed == null || refreshed.Count != panel.Count || refreshed.Level != panel.Level) throw new Exception("Wall selection changed while reading the final cost."); panel = refreshed; expected = resource == "Gold" ? panel.Gold : panel.Elixir; }
+                using (BattleFrame reread = await Capture(device, token)) { var refreshed = await ReadWallPanel(reread.Image, token); if (refreshed == null || refreshed.Count != panel.Count || refreshed.Level != panel.Level) throw new Exception("Wall selection changed while reading the final cost."); panel = refreshed; expected = resource == "Gold" ? panel.Gold : panel.Elixir; }
             }
             if (resource == "Gold" ? panel.GoldRed : panel.ElixirRed) continue;
             if (expected <= 0) throw new Exception("Final wall upgrade cost could not be read after three scans.");
@@ -404,8 +402,7 @@ public static partial class HomeAttackEngine
             for (int attempt = 0; attempt < 3 && !confirmed; attempt++)
             {
                 await Task.Delay(attempt == 0 ? 650 : 450, token);
-                BattleFrame confirmation;
-                using (confirmation = await Capture(device, token))
+                using (BattleFrame confirmation = await Capture(device, token))
                 {
                     var okay = await WallOkay(confirmation.Image, resource, expected, token);
                     if (okay != null) { await Tap(device, okay.Value, token); confirmed = true; break; }
@@ -480,8 +477,7 @@ public static partial class HomeAttackEngine
         for (int pass = 0; pass < 2; pass++)
         {
             await Task.Delay(250, token);
-            BattleFrame fresh;
-            using (fresh = await Capture(device, token))
+            using (BattleFrame fresh = await Capture(device, token))
             {
                 if (!await BuilderListVisible(fresh.Image, token)) return false;
                 var walls = await FindWallRow(fresh.Image, token); if (walls == null) return false;
