@@ -127,7 +127,7 @@ public static partial class HomeAttackEngine
                         return;
                     }
                     var rows=Regex.Replace(await RegionText(frame.Image,
-                        new Rectangle(600,130,440,565),token),@"\s+"," ").Trim();
+                        BuilderRows,token),@"\s+"," ").Trim();
                     if(rows.Length<5)throw new Exception(
                         "Wall target reached; builder list could not be read to confirm completion.");
                     // Counts consecutive identical readings. Three repeats, which is four equal
@@ -453,7 +453,7 @@ public static partial class HomeAttackEngine
         // Lowercasing and keeping only a to z turns "Upgrade to Level 12" into "upgradetolevel",
         // so OCR spacing and digits do not affect the match.
         string title=Regex.Replace((await RegionText(
-            frame.Image,new Rectangle(360,25,900,70),token)).ToLowerInvariant(),"[^a-z]","");
+            frame.Image,BuildingNavigator.PanelTitle,token)).ToLowerInvariant(),"[^a-z]","");
         Point? target=null;
         if(title.StartsWith("upgrade") && title.Contains("tolevel"))
             target=new Point(1413,66);
