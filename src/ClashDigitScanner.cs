@@ -58,21 +58,21 @@ public static class ClashDigitScanner
             for (int startX = 0; startX < 220; startX++)
             {
                 if (!raw[startX, y] || seen[startX, y]) continue;
-                var stack = new Queue<Point>();
+                var queue = new Queue<Point>();
                 var pixels = new List<Point>();
-                stack.Enqueue(new Point(startX, y)); seen[startX, y] = true;
+                queue.Enqueue(new Point(startX, y)); seen[startX, y] = true;
                 int minX = startX, maxX = startX, minY = y, maxY = y;
-                while (stack.Count > 0)
+                while (queue.Count > 0)
                 {
-                    Point p = stack.Dequeue(); pixels.Add(p);
+                    Point p = queue.Dequeue(); pixels.Add(p);
                     minX = Math.Min(minX, p.X); maxX = Math.Max(maxX, p.X);
                     minY = Math.Min(minY, p.Y); maxY = Math.Max(maxY, p.Y);
-                    Point[] next = { new Point(1,0), new Point(-1,0), new Point(0,1), new Point(0,-1) };
-                    foreach (var d in next)
+                    Point[] offsets = { new Point(1,0), new Point(-1,0), new Point(0,1), new Point(0,-1) };
+                    foreach (var d in offsets)
                     {
                         int nx = p.X + d.X, ny = p.Y + d.Y;
                         if (nx >= 0 && nx < 220 && ny >= 0 && ny < 32 && raw[nx, ny] && !seen[nx, ny])
-                        { seen[nx, ny] = true; stack.Enqueue(new Point(nx, ny)); }
+                        { seen[nx, ny] = true; queue.Enqueue(new Point(nx, ny)); }
                     }
                 }
                 // Keeps only digit-shaped blobs: 13 to 27 rows tall, 4 to 23 columns wide, and
@@ -89,8 +89,8 @@ public static class ClashDigitScanner
     private static long? ReadCore(Bitmap image, double rx, double ry, double rw, double rh, bool battle, bool enemy)
     {
         Func<Color, bool> isText = enemy
-            ? (Func<Color, bool>)(c => Math.Min(c.R, Math.Min(c.G, c.B)) > 190)
-            : (Func<Color, bool>)IsText;
+            ? c => Math.Min(c.R, Math.Min(c.G, c.B)) > 190
+            : IsText;
         int x0 = (int)(image.Width * rx), y0 = (int)(image.Height * ry);
         int width = Math.Min(image.Width - x0, (int)(image.Width * rw));
         int height = Math.Min(image.Height - y0, (int)(image.Height * rh));
@@ -166,7 +166,7 @@ public static class ClashDigitScanner
             if (battle && bestScore > (enemy ? 90 : 130)) return null;
             if (bestDigit >= 0) text += bestDigit;
         }
-        return text.Length > 0 && long.TryParse(text, out long value) ? value : (long?)null;
+        return text.Length > 0 && long.TryParse(text, out long value) ? value : null;
     }
 
     public static int? ReadGlyph(byte[] glyph)
@@ -179,19 +179,19 @@ public static class ClashDigitScanner
             // Each digit scores its best match across its standard template and every enemy record
             // labelled with it.
             for (int i = 0; i < 384; i++) if ((glyph[i] != 0) != (Templates[digit * 384 + i] != 0)) score++;
-            for (int digit2 = 0; digit2 < EnemyTemplates.Length / 385; digit2++)
+            for (int record = 0; record < EnemyTemplates.Length / 385; record++)
             {
-                if (EnemyTemplates[digit2 * 385] != digit) continue;
-                int score2 = 0;
-                for (int i = 0; i < 384; i++) if ((glyph[i] != 0) != (EnemyTemplates[digit2 * 385 + 1 + i] != 0)) score2++;
-                score = Math.Min(score, score2);
+                if (EnemyTemplates[record * 385] != digit) continue;
+                int recordScore = 0;
+                for (int i = 0; i < 384; i++) if ((glyph[i] != 0) != (EnemyTemplates[record * 385 + 1 + i] != 0)) recordScore++;
+                score = Math.Min(score, recordScore);
             }
             if (score < best) { second = best; best = score; bestDigit = digit; }
             else second = Math.Min(second, score);
         }
         // Accepts only a clear winner: at most 75 mismatches, and at least 8 fewer than the
         // runner-up.
-        return best <= 75 && second - best >= 8 ? bestDigit : (int?)null;
+        return best <= 75 && second - best >= 8 ? bestDigit : null;
     }
 
     private static bool IsText(Color c)

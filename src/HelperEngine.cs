@@ -114,10 +114,10 @@ public static class HelperEngine
             Point confirmClose=new Point(1210,140);
             if(await IsAssignment(image,kind,token)&&RedClose(image,confirmClose))return confirmClose;
             Point helperClose=new Point(1410,68);
-            return RedClose(image,helperClose)?helperClose:(Point?)null;
+            return RedClose(image,helperClose)?helperClose:null;
         }
         string clean=Clean(text);
-        return clean.Contains("suggestedupgrades")||clean.Contains("upgradesinprogress")||clean.Contains("otherupgrades")?new Point(kind==0?590:790,50):(Point?)null;
+        return clean.Contains("suggestedupgrades")||clean.Contains("upgradesinprogress")||clean.Contains("otherupgrades")?new Point(kind==0?590:790,50):null;
     }
 
     static async Task ClosePanels(EmulatorInstance device,int kind,CancellationToken token)
@@ -189,7 +189,7 @@ public static class HelperEngine
             await HomeAttackEngine.Tap(device,portrait.Value,token); await Task.Delay(250,token);
             bool noUpgrades; Point? assign;
             using(BattleFrame detail=await HomeAttackEngine.Capture(device,token))
-            { noUpgrades=NoOngoingUpgrades(detail.Text.Text); Point? point=noUpgrades?(Point?)null:await FirstAssign(detail.Image,kind,token); assign=point; }
+            { noUpgrades=NoOngoingUpgrades(detail.Text.Text); assign=noUpgrades?null:await FirstAssign(detail.Image,kind,token); }
             if(assign==null){report(name+(noUpgrades?": no ongoing upgrades to assign.":": no available upgrade to assign."));await ClosePanels(device,kind,token);continue;}
             await HomeAttackEngine.Tap(device,assign.Value,token); await Task.Delay(250,token);
             bool verified=false;bool assignmentOpened=false;
