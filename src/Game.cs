@@ -11,7 +11,7 @@ public static class SessionRecovery
     /// </summary>
     public static bool IsConnectionLost(string text) { string n = System.Text.RegularExpressions.Regex.Replace((text ?? "").ToLowerInvariant(), @"\s+", " "); return n.Contains("connection lost") && n.Contains("reload"); }
     /// <summary>
-    /// Letters are stripped from each word before comparing, so "Reload!" still matches. Only a
+    /// Non-letters are stripped from each word before comparing, so "Reload!" still matches. Only a
     /// word whose box lies wholly inside 350–1250 by 300–680 counts. The tap point is the centre of
     /// that box.
     /// </summary>
