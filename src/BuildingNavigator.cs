@@ -193,8 +193,8 @@ public static class BuildingNavigator
                 {
                     int n = pet.Split(' ').Length;
                     if (i + n > line.Words.Count || Clean(string.Concat(line.Words.Skip(i).Take(n).Select(w => w.Text))) != Clean(pet)) continue;
-                    var name = Box(line.Words.Skip(i).Take(n));
-                    var column = Words(text).Where(w => Math.Abs(Centre(w).X - (name.Left + name.Right) / 2) < 130 && w.BoundingRect.Y > name.Bottom).OrderBy(w => w.BoundingRect.Y).ToList();
+                    var nameBox = Box(line.Words.Skip(i).Take(n));
+                    var column = Words(text).Where(w => Math.Abs(Centre(w).X - (nameBox.Left + nameBox.Right) / 2) < 130 && w.BoundingRect.Y > nameBox.Bottom).OrderBy(w => w.BoundingRect.Y).ToList();
                     var label = column.FirstOrDefault(w => Clean(w.Text).Length > 0);
                     var card = new HeroCard { name = pet, state = label == null ? "" : Clean(label.Text) };
                     if (label != null)

@@ -33,7 +33,7 @@ public sealed class MainForm : Form
     /// </summary>
     readonly Stopwatch runTime = new Stopwatch();
     CancellationTokenSource stop;
-    int pet = -1;
+    int petIndex = -1;
 
     public MainForm()
     {
@@ -50,7 +50,7 @@ public sealed class MainForm : Form
             Place(home.Item1, Fields[toggles[i].Name] = new ClashPilotCheckBox { Text = Caption(toggles[i].Name) }, (i + 1) % 2, (i + 1) / 2, 1);
         Pet.Items.Add("— Pets");
         Pet.Items.AddRange(PetUpgradeEngine.Names);
-        Pet.SelectedIndexChanged += (s, e) => { if (Pet.SelectedIndex == 0) Pet.SelectedIndex = pet; else pet = Pet.SelectedIndex; };
+        Pet.SelectedIndexChanged += (s, e) => { if (Pet.SelectedIndex == 0) Pet.SelectedIndex = petIndex; else petIndex = Pet.SelectedIndex; };
         Place(home.Item1, new Label { Text = "Pet to upgrade", TextAlign = ContentAlignment.MiddleLeft }, 0, 10, 1);
         Place(home.Item1, Pet, 1, 10, 1);
 
